@@ -987,6 +987,7 @@ namespace ConnectorTotalSynergy
                     c.contact.IncludedInTestMode = true;
                 }
 
+                data.Contacts.Add(_admin_user);
                 _admin_user.IncludedInTestMode = true;
             }
         }
