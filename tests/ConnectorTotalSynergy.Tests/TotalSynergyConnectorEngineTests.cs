@@ -53,7 +53,7 @@ namespace ConnectorTotalSynergy.Tests
         }
 
         [Fact]
-        public void Token_IsAcquiredStoredAndReused()
+        public void Token_IsAcquiredStoredReusedAndRenewedWithRefreshToken()
         {
             TotalSynergyConnectorEngine first = CreateEngine();
             first.ExtractData();
@@ -66,18 +66,9 @@ namespace ConnectorTotalSynergy.Tests
             ModelRoot model = CreateEngine(settings: settings).ExtractData();
             Assert.Equal(token, settings["TotlSynergyAccessToken"]);
             Assert.Equal(5, model.Contacts.Count);
-        }
 
-        [Fact]
-        public void Token_ExpiredIsRenewedWithRefreshToken()
-        {
-            TotalSynergyConnectorEngine first = CreateEngine();
-            first.ExtractData();
-            Dictionary<string, string> settings = first.RequiredServerSettings;
-            string token = settings["TotlSynergyAccessToken"];
             settings["TotlSynergyTokenExpiry"] = DateTime.UtcNow.AddMinutes(-1).ToString(_date_format, CultureInfo.InvariantCulture);
-
-            ModelRoot model = CreateEngine(settings: settings).ExtractData();
+            model = CreateEngine(settings: settings).ExtractData();
             Assert.NotEqual(token, settings["TotlSynergyAccessToken"]);
             Assert.Equal(5, model.Contacts.Count);
         }
