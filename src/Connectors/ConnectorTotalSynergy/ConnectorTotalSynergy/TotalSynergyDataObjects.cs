@@ -25,25 +25,23 @@ namespace ConnectorTotalSynergy
         Holiday = 7
     }
 
-    public class DataObject
+    public class PagedDataObject<T>
     {
-        public List<ProjectItem> items { get; set; }
+        public List<T> items { get; set; }
         public int currentPage { get; set; }
         public bool hasNext { get; set; }
     }
 
-    public class ContactDataObject
+    public class DataObject : PagedDataObject<ProjectItem>
     {
-        public List<ContactItem> items { get; set; }
-        public int currentPage { get; set; }
-        public bool hasNext { get; set; }
     }
 
-    public class NoteDataObject
+    public class ContactDataObject : PagedDataObject<ContactItem>
     {
-        public List<NoteItem> items { get; set; }
-        public int currentPage { get; set; }
-        public bool hasNext { get; set; }
+    }
+
+    public class NoteDataObject : PagedDataObject<NoteItem>
+    {
     }
 
     public class CustomFieldDataObject
