@@ -37,7 +37,18 @@ namespace TotalSynergyApi
             Task.Run(() =>
             {
                 while (_listener.IsListening)
-                    Handle(_listener.GetContext());
+                {
+                    HttpListenerContext context = _listener.GetContext();
+                    try
+                    {
+                        Handle(context);
+                    }
+                    catch (Exception)
+                    {
+                        context.Response.StatusCode = 400;
+                        context.Response.Close();
+                    }
+                }
             });
         }
 

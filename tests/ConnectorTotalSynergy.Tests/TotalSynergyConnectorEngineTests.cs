@@ -20,10 +20,38 @@ namespace ConnectorTotalSynergy.Tests
         private static readonly int _port = StartApi();
         private const string _date_format = "d/MM/yyyy h:mm:ss tt";
 
+        public TotalSynergyConnectorEngineTests()
+        {
+            // a server culture whose date and time separators and AM/PM designators differ from the invariant ones
+            CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+        }
+
         private class SilentLogger : ILogger
         {
             public void LogMessage(string message, LogLevel level)
             {
+            }
+        }
+
+        private class FailingProjectsPageService : ITotalSynergyService
+        {
+            private readonly TotalSynergyService _service = new TotalSynergyService();
+
+            public string GetToken(string application_public_key, string application_private_key, string token_url, string token_code, out string token_expiry, out string refresh_token)
+            {
+                return _service.GetToken(application_public_key, application_private_key, token_url, token_code, out token_expiry, out refresh_token);
+            }
+
+            public string RefreshToken(string application_public_key, string application_private_key, string refresh_token_url, string refresh_token, out string token_expiry, out string new_refresh_token)
+            {
+                return _service.RefreshToken(application_public_key, application_private_key, refresh_token_url, refresh_token, out token_expiry, out new_refresh_token);
+            }
+
+            public string GetData(string url, string token)
+            {
+                if (url.Contains("/Projects?") && url.Contains("&page=2"))
+                    throw new WebException("The operation has timed out");
+                return _service.GetData(url, token);
             }
         }
 
@@ -37,9 +65,14 @@ namespace ConnectorTotalSynergy.Tests
             return port;
         }
 
+        private static JObject LoadRun()
+        {
+            return JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "connector.json")).Replace("127.0.0.1:5080", "127.0.0.1:" + _port));
+        }
+
         private static TotalSynergyConnectorEngine CreateEngine(ConnectorRunType run_type = ConnectorRunType.ManualSync, Dictionary<string, string> settings = null, params ConnectorMappingEntityType[] excluded)
         {
-            JObject run = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "connector.json")).Replace("127.0.0.1:5080", "127.0.0.1:" + _port));
+            JObject run = LoadRun();
             TotalSynergyConnectorEngine engine = new TotalSynergyConnectorEngine(run["connector"].ToObject<ConnectorInfo>(), new SilentLogger(), run_type,
                 run["manual_mode_settings"].ToObject<List<ConnectorManualModeSetting>>(),
                 excluded.Select(e => new ConnectorMappingExclusion { entity_type = e }).ToList());
@@ -107,6 +140,7 @@ namespace ConnectorTotalSynergy.Tests
             Assert.Null(Attrib(harbour, 7));
             Assert.Equal("Acme Builders", ((Company)Attrib(library, 7)).Name);
             Assert.Equal("Sydney", ((Contracts.Data.ImportModel.Address)Attrib(harbour, 4)).Suburb);
+            Assert.Equal(-33.86, ((Contracts.Data.ImportModel.Address)Attrib(harbour, 4)).Latitude);
 
             // custom fields: number falls back to `number`, d/MM/yyyy dates converted, the "$" rule and its fallback
             Assert.Equal("1250.5", Attrib(harbour, 30));
@@ -129,6 +163,12 @@ namespace ConnectorTotalSynergy.Tests
             test_sync.LastUpdatedDateTime = last_run;
             test_sync.ExtractData();
             Assert.Equal(last_run, test_sync.LastUpdatedDateTime);
+
+            // a page that fails stops the run, and the next run asks again for the jobs changed since the last run
+            TotalSynergyConnectorEngine failing = new TotalSynergyConnectorEngine(LoadRun()["connector"].ToObject<ConnectorInfo>(), new SilentLogger(), ConnectorRunType.ManualSync, new FailingProjectsPageService());
+            failing.RequiredServerSettings = CreateEngine().RequiredServerSettings;
+            Assert.Throws<WebException>(() => failing.ExtractData());
+            Assert.Equal(DateTime.MinValue, failing.LastUpdatedDateTime);
         }
 
         [Fact]
@@ -181,12 +221,20 @@ namespace ConnectorTotalSynergy.Tests
         public void PreLoad_ActiveCustomFieldsFromEveryPage()
         {
             List<ConnectorCustomField> fields = CreateEngine().ExtractPreLoadAttributes();
-            Assert.Equal(new[] { "Site Area", "Storeys", "Sector", "Budget Contact", "Council Approval", "Client Code" }, fields.Select(f => f.SourceField));
+            Assert.Equal(new[] { "Site Area", "Storeys", "Sector", "Budget Contact", "Council Approval", "Client Code", "Client Code" }, fields.Select(f => f.SourceField));
+            Assert.Equal(new[] { ConnectorMappingEntityType.ContactPerson, ConnectorMappingEntityType.Company }, fields.Skip(5).Select(f => f.EntityType));
             Assert.Equal(new[] { AttributeType.Money, AttributeType.String }, fields[0].AttributeTypes);
             Assert.Equal(new[] { AttributeType.Integer, AttributeType.String }, fields[1].AttributeTypes);
             Assert.Equal(new[] { "Commercial", "Residential" }, fields[2].ListValues);
             Assert.Equal(new[] { AttributeType.Date, AttributeType.String }, fields[4].AttributeTypes);
             Assert.Equal(new[] { AttributeType.String, AttributeType.Enum, AttributeType.Hyperlink }, fields[5].AttributeTypes);
+
+            // a Base URL that ends with "/"
+            ConnectorInfo connector = LoadRun()["connector"].ToObject<ConnectorInfo>();
+            connector.configuration[0].value += "/";
+            TotalSynergyConnectorEngine engine = new TotalSynergyConnectorEngine(connector, new SilentLogger(), ConnectorRunType.ManualSync);
+            engine.RequiredServerSettings = CreateEngine().RequiredServerSettings;
+            Assert.Equal(7, engine.ExtractPreLoadAttributes().Count);
         }
 
         [Fact]

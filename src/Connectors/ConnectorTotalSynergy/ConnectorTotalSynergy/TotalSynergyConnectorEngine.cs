@@ -102,6 +102,8 @@ namespace ConnectorTotalSynergy
             try
             {
                 LoadAccessSettings(out string token, out string api_url, out string org_name);
+                if (!string.IsNullOrWhiteSpace(api_url) && api_url.EndsWith("/") && api_url.Length > 1)
+                    api_url = api_url.Substring(0, api_url.Length - 1);
                 bool has_next_page = true;
                 List<ConnectorCustomField> result = new List<ConnectorCustomField>();
                 var url = api_url + "/Organisation/" + org_name + "/CustomFields?ActiveId=1";
@@ -167,6 +169,9 @@ namespace ConnectorTotalSynergy
                                         case (int)CustomFieldCategoryTypeId.Holiday:
                                             break; // not supported for now
                                         case (int)CustomFieldCategoryTypeId.Contact:
+                                            result.Add(new ConnectorCustomField(ConnectorMappingEntityType.ContactPerson, display_name, display_name, output_attribute_types, listValues));
+                                            result.Add(new ConnectorCustomField(ConnectorMappingEntityType.Company, display_name, display_name, output_attribute_types, listValues));
+                                            break;
                                         case (int)CustomFieldCategoryTypeId.Project:
                                             result.Add(new ConnectorCustomField(ConnectorMappingEntityType.Project, display_name, display_name, output_attribute_types, listValues));
                                             break;
@@ -300,7 +305,7 @@ namespace ConnectorTotalSynergy
                                                                 CultureInfo.InvariantCulture);
                 time_to_log_out_datetime = time_to_log_out_datetime.AddDays(-1);
                 time_to_log_out_datetime = time_to_log_out_datetime.AddMonths(1);
-                refresh_token_expiry = time_to_log_out_datetime.ToString(_date_format);
+                refresh_token_expiry = time_to_log_out_datetime.ToString(_date_format, CultureInfo.InvariantCulture);
 
                 _server_settings["TotlSynergyAccessToken"] = token;
                 _server_settings["TotlSynergyRefreshToken"] = refresh_token;
@@ -333,7 +338,7 @@ namespace ConnectorTotalSynergy
 
             if (!string.IsNullOrWhiteSpace(config_info?.value) && config_info.value == "1" && LastUpdatedDateTime > DateTime.MinValue)
             {
-                jobsUrl += "&UpdatedDate=" + LastUpdatedDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss");
+                jobsUrl += "&UpdatedDate=" + LastUpdatedDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
             }
 
             _logger.LogMessage("Import jobs started", LogLevel.Info);
@@ -366,8 +371,8 @@ namespace ConnectorTotalSynergy
                                     State = job.address.state,
                                     Country = job.address.country,
                                     PostCode = job.address.zipCode,
-                                    Latitude = job.address.latitude > 0 ? job.address.latitude : (double?)null,
-                                    Longitude = job.address.longitude > 0 ? job.address.longitude : (double?)null
+                                    Latitude = job.address.latitude != 0 ? job.address.latitude : (double?)null,
+                                    Longitude = job.address.longitude != 0 ? job.address.longitude : (double?)null
                                 };
                             }
 
@@ -475,6 +480,7 @@ namespace ConnectorTotalSynergy
                     if (!string.IsNullOrWhiteSpace(current_url))
                         _logger.LogMessage($"Url when error happened: {current_url}", LogLevel.Error);
                     has_next_page = false;
+                    throw;
                 }
             }
 
@@ -849,7 +855,7 @@ namespace ConnectorTotalSynergy
                                 DateTimeStyles.None,
                                 out DateTime date_time))
                     {
-                        attrib_value = date_time.ToString(_attribute_date_format);
+                        attrib_value = date_time.ToString(_attribute_date_format, CultureInfo.InvariantCulture);
                     }
                     break;
 
