@@ -144,7 +144,7 @@ namespace ConnectorTotalSynergy
                                             output_attribute_types.AddRange(new[] { AttributeType.Enum, AttributeType.String });
                                             listValues = item.customFieldOptions?.Select(x => x.name).ToList();
                                             break;
-                                        case (int)CustomFieldDataTypeId.Email:
+                                        case (int)CustomFieldDataTypeId.Currency:
                                             output_attribute_types.AddRange(new[] { AttributeType.String, AttributeType.Money });
                                             break;
                                         case (int)CustomFieldDataTypeId.DateTime:
@@ -833,7 +833,7 @@ namespace ConnectorTotalSynergy
 
             switch (item.dataTypeId)
             {
-                case (int)CustomFieldDataTypeId.Email:
+                case (int)CustomFieldDataTypeId.Currency:
                     if (!string.IsNullOrWhiteSpace(attrib_value))
                     {
                         int index = attrib_value.IndexOf("$", 0, StringComparison.Ordinal);

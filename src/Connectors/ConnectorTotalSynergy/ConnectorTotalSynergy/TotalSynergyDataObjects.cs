@@ -11,7 +11,7 @@ namespace ConnectorTotalSynergy
         Number = 3,
         DateTime = 4,
         DropDownList = 5,
-        Email = 6
+        Currency = 6
     }
 
     public enum CustomFieldCategoryTypeId
