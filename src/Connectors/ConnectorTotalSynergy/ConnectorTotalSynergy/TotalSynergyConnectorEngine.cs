@@ -10,7 +10,6 @@ using Contracts.Data.ImportModel;
 using IO = Contracts.IO;
 using SynergyServerScripting.Connectors;
 using Newtonsoft.Json;
-using System.Linq.Expressions;
 
 namespace ConnectorTotalSynergy
 {
@@ -132,9 +131,8 @@ namespace ConnectorTotalSynergy
                                 if (!string.IsNullOrWhiteSpace(display_name))
                                 {
                                     List<AttributeType> output_attribute_types = new List<AttributeType>();
-                                    int typeId = item.dataTypeId;
                                     List<string> listValues = null;
-                                    switch (typeId)
+                                    switch (item.dataTypeId)
                                     {
                                         case (int)CustomFieldDataTypeId.AlphaNumericText:
                                         case (int)CustomFieldDataTypeId.NumericText:
@@ -704,8 +702,6 @@ namespace ConnectorTotalSynergy
             if (item == null || (!string.IsNullOrWhiteSpace(item.typeDisplay) && item.typeDisplay.Equals("Company")))
                 return null;
 
-            var firstName = item.firstName;
-            var lastName = item.lastName;
             EnumValue statusEnum = new EnumValue();
 
             if (!string.IsNullOrWhiteSpace(item.contactStatus))
@@ -715,8 +711,8 @@ namespace ConnectorTotalSynergy
 
             Contracts.Data.ImportModel.Contact result = new Contracts.Data.ImportModel.Contact()
             {
-                FirstName = firstName,
-                LastName = lastName,
+                FirstName = item.firstName,
+                LastName = item.lastName,
                 Email = item.email ?? "",
                 Attributes = AttributeList.Create(
                    CreateAttrib("Contact Total Synergy ID", item.id),
